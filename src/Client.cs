@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Reflection;
+using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -28,7 +29,8 @@ public class Client
     /// <summary>
     /// Turns each readable public instance property of AudioRequestOptions into a name/text pair
     /// and skips nulls, so an unset offset_start, offset_end or vocab sends no form field. Numbers
-    /// are formatted with the invariant culture, so 2.4f becomes "2.4" on any machine locale.
+    /// are formatted with the invariant culture, so 2.4f becomes "2.4" on any machine locale, and
+    /// vocab goes as a JSON array text, as in the JSON body of link requests.
     /// </summary>
     static Dictionary<string, string> getPublicPropertiesAndValues(AudioRequestOptions obj)
     {
@@ -42,6 +44,8 @@ public class Client
 
             if (v is IFormattable vv)
                 dic.Add(p.Name, vv.ToString(null, AudioRequestOptions.enCulture));
+            else if (v is string[] words)
+                dic.Add(p.Name, JsonSerializer.Serialize(words));
             else
                 dic.Add(p.Name, v.ToString());
         }
