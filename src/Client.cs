@@ -117,9 +117,9 @@ public class Client
                     continue;
                 }
                 //return last error
-                int code = (int)e.StatusCode;
-                // After the last attempt, a 5xx status is rethrown, while lower codes such as 400
-                // return null to the caller.
+                int code = (int?)e.StatusCode ?? 500;
+                // After the last attempt, a 5xx status, or a connection error that has none, is
+                // rethrown, while lower codes such as 400 return null to the caller.
                 if (code >= 500)
                     throw;
                 return null; //no transcription results, perhaps a validation error?
@@ -163,7 +163,7 @@ public class Client
                     continue;
                 }
                 //return last error
-                int code = (int)e.StatusCode;
+                int code = (int?)e.StatusCode ?? 500;
                 if (code >= 500)
                     throw;
                 return null; //no transcription results, perhaps a validation error?
@@ -205,7 +205,7 @@ public class Client
                     continue;
                 }
                 //return last error
-                int code = (int)e.StatusCode;
+                int code = (int?)e.StatusCode ?? 500;
                 if (code >= 500)
                     throw;
                 return null; //no transcription results, perhaps a validation error?
