@@ -12,7 +12,7 @@ public class AudioRequestOptions
     /// Used when formatting numbers for form fields, so decimals always use a period, for example
     /// 0.6 rather than 0,6.
     /// </summary>
-    internal static CultureInfo enCulture = CultureInfo.InvariantCulture;
+    internal static CultureInfo invariantCulture = CultureInfo.InvariantCulture;
 
     /// <summary>
     /// Sets only source_lang; every other setting keeps its initializer default.

@@ -43,7 +43,7 @@ public class Client
             if (v == null) continue;
 
             if (v is IFormattable vv)
-                dic.Add(p.Name, vv.ToString(null, AudioRequestOptions.enCulture));
+                dic.Add(p.Name, vv.ToString(null, AudioRequestOptions.invariantCulture));
             else if (v is string[] words)
                 dic.Add(p.Name, JsonSerializer.Serialize(words));
             else
