@@ -106,8 +106,7 @@ public class Client
                 // The count rises before the call, so the back-off below grows with each failure:
                 // with MaxTries 3 the waits are 1 s and then 2 s, and the third failure is final.
                 tries++;
-                var result = await HttpClient.PostAsync<TranscribeResult>($"{BaseUri}api/v1/audio", formData, timeout: Timeout);
-                return result;
+                return await HttpClient.PostAsync<TranscribeResult>($"{BaseUri}api/v1/audio", formData, timeout: Timeout);
             }
             catch (HttpRequestException e)
             {
@@ -152,8 +151,7 @@ public class Client
                 tries++;
                 // The link is URL-encoded into the query string, and the options travel as the
                 // JSON body.
-                var result = await HttpClient.PostAsync<TranscribeResult>($"{BaseUri}api/v1/audio-url?url={WebUtility.UrlEncode(audio.AbsoluteUri)}", json, timeout: Timeout);
-                return result;
+                return await HttpClient.PostAsync<TranscribeResult>($"{BaseUri}api/v1/audio-url?url={WebUtility.UrlEncode(audio.AbsoluteUri)}", json, timeout: Timeout);
             }
             catch (HttpRequestException e)
             {
@@ -194,8 +192,7 @@ public class Client
                 tries++;
                 // Uses the same retry and error policy as the other submission methods, against
                 // the youtube endpoint.
-                var result = await HttpClient.PostAsync<TranscribeResult>($"{BaseUri}api/v1/youtube?url={WebUtility.UrlEncode(audio.AbsoluteUri)}", json, timeout: Timeout);
-                return result;
+                return await HttpClient.PostAsync<TranscribeResult>($"{BaseUri}api/v1/youtube?url={WebUtility.UrlEncode(audio.AbsoluteUri)}", json, timeout: Timeout);
             }
             catch (HttpRequestException e)
             {
